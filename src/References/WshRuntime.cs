@@ -1,0 +1,32 @@
+using System;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace IWshRuntimeLibrary
+{
+    [ComImport, Guid("F935DC23-1CF0-11D0-ADB9-00C04FD58A0B"), CompilerGenerated, DefaultMember("FullName")]
+    [TypeIdentifier("4865825b-fb83-3ed9-881d-e225e43134f5", "IWshRuntimeLibrary.IWshShortcut")]
+    public interface IWshShortcut
+    {
+
+        [DispId(0)]
+        string FullName { 
+            [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.InternalCall), DispId(0)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+        }
+
+        [DispId(0x3ed)]
+        string TargetPath
+        {
+            [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.InternalCall), DispId(0x3ed)]
+            [return: MarshalAs(UnmanagedType.BStr)]
+            get;
+            [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.InternalCall), DispId(0x3ed)]
+            [param: In, MarshalAs(UnmanagedType.BStr)]
+            set;
+        }
+    }
+
+}
