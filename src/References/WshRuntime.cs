@@ -17,6 +17,8 @@ namespace IWshRuntimeLibrary
             get;
         }
 
+        void _VtblGap1_9();
+
         [DispId(0x3ed)]
         string TargetPath
         {
@@ -27,6 +29,17 @@ namespace IWshRuntimeLibrary
             [param: In, MarshalAs(UnmanagedType.BStr)]
             set;
         }
+    }
+
+    [ComImport, Guid("41904400-BE18-11D3-A28B-00104BD35090"), CompilerGenerated, CoClass(typeof(object))]
+    [TypeIdentifier("4865825b-fb83-3ed9-881d-e225e43134f5", "IWshRuntimeLibrary.WshShell")]
+    public interface WshShell
+    {
+        void _VtblGap1_4();
+
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.InternalCall), DispId(0x3ea)]
+        object CreateShortcut([In, MarshalAs(UnmanagedType.BStr)] string PathLink);
     }
 
 }
