@@ -9,7 +9,7 @@ namespace ZalraDor
     {
         const string Usage = "Usage: ZalraDor.exe [--keep-user-settings] [--app NAME]... [--keep NAME]";
 
-        static int Main(string[] args)
+        public static int Main(string[] args)
         {
             var parameters = new Parameters();
             var appNames = new List<string>();
