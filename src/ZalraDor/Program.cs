@@ -31,7 +31,12 @@ namespace ZalraDor
 
             var registryPortals = RegistryHelper.GetPortalsFromRegistry(parameters);
             Logger.LogInfo($"Found {registryPortals.Count} portal(s) in the registry");
-            var keep = parameters.KeepPortalName == null ? null : registryPortals.FirstOrDefault(p => p.DisplayName == parameters.KeepPortalName);
+            var keep = parameters.KeepPortalName == null ? null : registryPortals.FirstOrDefault(p => string.Equals(p.DisplayName, parameters.KeepPortalName, StringComparison.OrdinalIgnoreCase));
+            if (parameters.KeepPortalName != null && keep == null)
+            {
+                Logger.LogWarn($"No installed portal is named {parameters.KeepPortalName}: nothing was removed");
+                return 1;
+            }
             var portals = registryPortals.Where(p => p != keep).ToList();
 
             var users = RegistryHelper.GetUserProfiles();

@@ -45,7 +45,7 @@ namespace ZalraDor.Tests
             var folders = new[] { "Roaming/BrideMex Portal", "Local/bridemexportal", "Roaming/Acme Portal" }.Select(f => Folder("users/S-1-5-21-1/" + f)).ToArray();
             AddProfile("S-1-5-21-1");
 
-            Assert.Equal(0, Program.Main(new[] { "--app", "Other App", "--keep", "Acme Portal", "--keep-user-settings" }));
+            Assert.Equal(0, Program.Main(new[] { "--app", "Other App", "--keep", "ACME PORTAL", "--keep-user-settings" }));
 
             Assert.Equal("unins000.exe /VERYSILENT\nother.exe\n", Log);
             Assert.False(Directory.Exists(install));
@@ -62,6 +62,7 @@ namespace ZalraDor.Tests
 
             Assert.NotEqual(0, Program.Main(new[] { "--bogus" }));
             Assert.NotEqual(0, Program.Main(new[] { "--keep" }));
+            Assert.NotEqual(0, Program.Main(new[] { "--keep", "Beta Portal" }));
 
             Assert.True(Exists(Registry.LocalMachine, UninstallKey + "bridemexportal"));
         }
