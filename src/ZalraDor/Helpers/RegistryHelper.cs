@@ -10,7 +10,7 @@ namespace ZalraDor.Helpers
 {
     static class RegistryHelper
     {
-        const string UnstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
+        const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
         const string ShellKey = @"\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders";
         const string UserShellKey = @"\Software\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders";
         const string FolderInAppData = "BrideMex Portal";
@@ -29,18 +29,18 @@ namespace ZalraDor.Helpers
         {
             if (!Environment.Is64BitOperatingSystem)
             {
-                foreach (var info in GetUninstallKeys(Registry.LocalMachine, UnstallKey, specifiedApps))
+                foreach (var info in GetUninstallKeys(Registry.LocalMachine, UninstallKey, specifiedApps))
                     yield return info;
             }
             else
             {
                 using (var view32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-                    foreach (var info in GetUninstallKeys(view32, UnstallKey, specifiedApps))
+                    foreach (var info in GetUninstallKeys(view32, UninstallKey, specifiedApps))
                         yield return info;
             }
 
             foreach (var userKeyName in Registry.Users.GetSubKeyNames())
-                foreach (var info in GetUninstallKeys(Registry.Users, $"{userKeyName}\\{RegistryHelper.UnstallKey}", specifiedApps))
+                foreach (var info in GetUninstallKeys(Registry.Users, $"{userKeyName}\\{RegistryHelper.UninstallKey}", specifiedApps))
                     yield return info;
         }
 
@@ -93,9 +93,9 @@ namespace ZalraDor.Helpers
                     ? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86)
                     : Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
-                var ddFolderName = displayName.Replace("Machine-Wide Installer", string.Empty).TrimEnd() + " Installer";
+                var installerFolderName = displayName.Replace("Machine-Wide Installer", string.Empty).TrimEnd() + " Installer";
 
-                var portalFolderPath = Path.Combine(programFiles, ddFolderName);
+                var portalFolderPath = Path.Combine(programFiles, installerFolderName);
 
                 if (File.Exists(Path.Combine(portalFolderPath, "bridemexportal.exe")))
                 {
@@ -153,12 +153,12 @@ namespace ZalraDor.Helpers
             if (users == null)
                 throw new ArgumentNullException(nameof(users));
 
-            var ddInProgram = new DirectoryInfo(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), DefaultFolderNameInProgram));
+            var folderInProgram = new DirectoryInfo(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), DefaultFolderNameInProgram));
 
             List < PortalAppDataInfo> infoList = new List<PortalAppDataInfo>();
             foreach (var user in users)
             {
-                if (TryGetPortalAppDataInfo(user, ddInProgram, registryPortals, out var folderInfo))
+                if (TryGetPortalAppDataInfo(user, folderInProgram, registryPortals, out var folderInfo))
                     infoList.Add(folderInfo);
             }
 
@@ -173,8 +173,8 @@ namespace ZalraDor.Helpers
         static IEnumerable<UserProfileInfo> GetUserProfilesFromRegistry()
         {
             using (var profileList = Registry.LocalMachine.OpenSubKey(ProfileList))
-                foreach (var profileGuid in profileList.GetSubKeyNames())
-                    using (var profileEntry = profileList.OpenSubKey(profileGuid))
+                foreach (var sid in profileList.GetSubKeyNames())
+                    using (var profileEntry = profileList.OpenSubKey(sid))
                     {
                         var profileImagePath = profileEntry.GetValue("ProfileImagePath")?.ToString();
                         if (string.IsNullOrEmpty(profileImagePath) || !Directory.Exists(profileImagePath))
@@ -187,7 +187,7 @@ namespace ZalraDor.Helpers
                         if (profileEntry.GetValue("LocalProfileLoadTimeLow") == null)
                             continue;
 
-                        var userShell = Registry.Users.OpenSubKey(profileGuid + UserShellKey) ??
+                        var userShell = Registry.Users.OpenSubKey(sid + UserShellKey) ??
                                      Registry.Users.OpenSubKey(@".DEFAULT\" + UserShellKey);
                         if (userShell == null)
                             continue;
@@ -196,7 +196,7 @@ namespace ZalraDor.Helpers
                         {
                             yield return new UserProfileInfo
                             {
-                                Sid = profileGuid,
+                                Sid = sid,
                                 ProfileImagePath = profileImagePath,
                                 AppData = GetPathValue(userShell, "AppData", profileImagePath),
                                 LocalAppData = GetPathValue(userShell, "Local AppData", profileImagePath),
@@ -226,7 +226,7 @@ namespace ZalraDor.Helpers
             return shellKey.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames)?.ToString();
         }
 
-        private static bool TryGetPortalAppDataInfo(UserProfileInfo profile, DirectoryInfo ddInProgram, IList<PortalRegistryInfo> registryPortals, out PortalAppDataInfo portal)
+        private static bool TryGetPortalAppDataInfo(UserProfileInfo profile, DirectoryInfo folderInProgram, IList<PortalRegistryInfo> registryPortals, out PortalAppDataInfo portal)
         {
             portal = null;
             if (string.IsNullOrWhiteSpace(profile.AppData))
@@ -254,7 +254,7 @@ namespace ZalraDor.Helpers
                 Startup = profile.Startup,
             };
 
-            var shortcuts = FindShortcuts(localAppDataFolder, ddInProgram, appDataInfo.Desktop, appDataInfo.StartMenu, appDataInfo.Startup);
+            var shortcuts = FindShortcuts(localAppDataFolder, folderInProgram, appDataInfo.Desktop, appDataInfo.StartMenu, appDataInfo.Startup);
             if (shortcuts.Length < 1 && brandedFolders.Length < 1 && !appDataFolder.Exists && !localAppDataFolder.Exists)
                 return false;
             appDataInfo.Shortcuts = shortcuts;
@@ -264,12 +264,12 @@ namespace ZalraDor.Helpers
             return true;
         }
 
-        static FileInfo[] FindShortcuts(DirectoryInfo appFolder, DirectoryInfo ddInProgram, params string[] searchPaths)
+        static FileInfo[] FindShortcuts(DirectoryInfo appFolder, DirectoryInfo folderInProgram, params string[] searchPaths)
         {
             Logger.LogInfo("Searching shortcuts in " + string.Join(";", searchPaths));
 
             var resultInAppData = searchPaths.SelectMany(p => Uninstaller.FindShortcuts(p, appFolder)).ToArray();
-            var resultInProgram = searchPaths.SelectMany(p => Uninstaller.FindShortcuts(p, ddInProgram)).ToArray();
+            var resultInProgram = searchPaths.SelectMany(p => Uninstaller.FindShortcuts(p, folderInProgram)).ToArray();
             return resultInAppData.Concat(resultInProgram).ToArray();
         }
 
@@ -280,9 +280,9 @@ namespace ZalraDor.Helpers
                 if (string.IsNullOrEmpty(info?.RegistryKey))
                     return;
 
-                var isUserFolder = info.RegistryKey.StartsWith("HKEY_USERS", StringComparison.OrdinalIgnoreCase);
+                var isUserKey = info.RegistryKey.StartsWith("HKEY_USERS", StringComparison.OrdinalIgnoreCase);
 
-                RegistryHive hive = isUserFolder ? RegistryHive.Users : RegistryHive.LocalMachine;
+                RegistryHive hive = isUserKey ? RegistryHive.Users : RegistryHive.LocalMachine;
 
                 RegistryView view = info.Is32BitRegistryView ? RegistryView.Registry32 : RegistryView.Default;
 
