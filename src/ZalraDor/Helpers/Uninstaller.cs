@@ -108,13 +108,13 @@ namespace ZalraDor.Helpers
 
         public static void CleanUpPortalInRegistry(PortalRegistryInfo registryInfo, Parameters parameters)
         {
-            UninstallerApp(registryInfo);
+            UninstallApp(registryInfo);
             CleanUpFolder(registryInfo.InstallLocation);
             RegistryHelper.DeleteRegistryKey(registryInfo);
             RegistryHelper.DeleteAutoStart(registryInfo);
         }
 
-        static void UninstallerApp(PortalRegistryInfo info)
+        static void UninstallApp(PortalRegistryInfo info)
         {
             var command = !string.IsNullOrWhiteSpace(info.QuietUninstallString) ? info.QuietUninstallString : info.UninstallString;
             if (string.IsNullOrEmpty(command))
@@ -128,7 +128,7 @@ namespace ZalraDor.Helpers
                     if (command.IndexOf("/qn") < 0)
                         command = command + " /qn";
                     break;
-                case UninstallerType.Anno:
+                case UninstallerType.Inno:
                     command = command.Replace("/SILENT", "/VERYSILENT").Replace("/silent", "/VERYSILENT");
                     if (command.IndexOf("/VERYSILENT") < 0)
                         command = command + " /VERYSILENT";
@@ -147,14 +147,14 @@ namespace ZalraDor.Helpers
                 return UninstallerType.Msi;
 
             if (command.IndexOf(InnoUninstaller, StringComparison.OrdinalIgnoreCase) >= 0)
-                return UninstallerType.Anno;
+                return UninstallerType.Inno;
 
             return UninstallerType.Other;
         }
 
         enum UninstallerType
         {
-            Other, Msi, Anno
+            Other, Msi, Inno
         }
     }
 }
