@@ -235,7 +235,7 @@ namespace ZalraDor.Helpers
             if (string.IsNullOrWhiteSpace(profile.LocalAppData))
                 return false;
 
-            DirectoryInfo appDataFolder = new DirectoryInfo(System.IO.Path.Combine(profile.AppData, DefaultFolderNameInProgram));
+            DirectoryInfo appDataFolder = new DirectoryInfo(System.IO.Path.Combine(profile.AppData, FolderInAppData));
             DirectoryInfo localAppDataFolder = new DirectoryInfo(System.IO.Path.Combine(profile.LocalAppData, FolderLocalInAppData));
 
             var brandedFolders = registryPortals

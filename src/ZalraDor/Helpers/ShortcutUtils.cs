@@ -33,9 +33,9 @@ namespace ZalraDor.Helpers
 
         static string ResolveMsiShortcut(string file)
         {
-            var product = new StringBuilder(NativeMethods.MaxFeatureLength + 1);
+            var product = new StringBuilder(NativeMethods.MaxGuidLength + 1);
             var feature = new StringBuilder(NativeMethods.MaxFeatureLength + 1);
-            var component = new StringBuilder(NativeMethods.MaxFeatureLength + 1);
+            var component = new StringBuilder(NativeMethods.MaxGuidLength + 1);
             NativeMethods.MsiGetShortcutTarget(file, product, feature, component);
 
             var length = NativeMethods.MaxPathLength;
