@@ -12,7 +12,7 @@ namespace IWshRuntimeLibrary
 
         [DispId(0)]
         string FullName { 
-            [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.InternalCall), DispId(0)]
+            [MethodImpl(MethodImplOptions.InternalCall), DispId(0)]
             [return: MarshalAs(UnmanagedType.BStr)]
             get;
         }
@@ -22,10 +22,10 @@ namespace IWshRuntimeLibrary
         [DispId(0x3ed)]
         string TargetPath
         {
-            [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.InternalCall), DispId(0x3ed)]
+            [MethodImpl(MethodImplOptions.InternalCall), DispId(0x3ed)]
             [return: MarshalAs(UnmanagedType.BStr)]
             get;
-            [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.InternalCall), DispId(0x3ed)]
+            [MethodImpl(MethodImplOptions.InternalCall), DispId(0x3ed)]
             [param: In, MarshalAs(UnmanagedType.BStr)]
             set;
         }
@@ -38,7 +38,7 @@ namespace IWshRuntimeLibrary
         void _VtblGap1_4();
 
         [return: MarshalAs(UnmanagedType.IDispatch)]
-        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.InternalCall), DispId(0x3ea)]
+        [MethodImpl(MethodImplOptions.InternalCall), DispId(0x3ea)]
         object CreateShortcut([In, MarshalAs(UnmanagedType.BStr)] string PathLink);
     }
 

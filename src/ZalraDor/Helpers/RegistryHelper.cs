@@ -1,4 +1,3 @@
-using ZalraDor.Helpers;
 using ZalraDor.Models;
 using Microsoft.Win32;
 using System;
@@ -40,7 +39,7 @@ namespace ZalraDor.Helpers
             }
 
             foreach (var userKeyName in Registry.Users.GetSubKeyNames())
-                foreach (var info in GetUninstallKeys(Registry.Users, $"{userKeyName}\\{RegistryHelper.UninstallKey}", specifiedApps))
+                foreach (var info in GetUninstallKeys(Registry.Users, $"{userKeyName}\\{UninstallKey}", specifiedApps))
                     yield return info;
         }
 
@@ -153,7 +152,7 @@ namespace ZalraDor.Helpers
             if (users == null)
                 throw new ArgumentNullException(nameof(users));
 
-            var folderInProgram = new DirectoryInfo(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), DefaultFolderNameInProgram));
+            var folderInProgram = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), DefaultFolderNameInProgram));
 
             List < PortalAppDataInfo> infoList = new List<PortalAppDataInfo>();
             foreach (var user in users)
@@ -235,12 +234,12 @@ namespace ZalraDor.Helpers
             if (string.IsNullOrWhiteSpace(profile.LocalAppData))
                 return false;
 
-            DirectoryInfo appDataFolder = new DirectoryInfo(System.IO.Path.Combine(profile.AppData, FolderInAppData));
-            DirectoryInfo localAppDataFolder = new DirectoryInfo(System.IO.Path.Combine(profile.LocalAppData, FolderLocalInAppData));
+            DirectoryInfo appDataFolder = new DirectoryInfo(Path.Combine(profile.AppData, FolderInAppData));
+            DirectoryInfo localAppDataFolder = new DirectoryInfo(Path.Combine(profile.LocalAppData, FolderLocalInAppData));
 
             var brandedFolders = registryPortals
                 .Select(p => p.BrandedFolderName).Where(n => !string.IsNullOrEmpty(n))
-                .Select(n => System.IO.Path.Combine(profile.AppData, n))
+                .Select(n => Path.Combine(profile.AppData, n))
                 .Where(f => Directory.Exists(f))
                 .ToArray();
 

@@ -1,4 +1,3 @@
-using ZalraDor.Helpers;
 using IWshRuntimeLibrary;
 using System;
 using System.Runtime.InteropServices;

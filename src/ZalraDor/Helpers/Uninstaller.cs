@@ -1,4 +1,3 @@
-using ZalraDor.Helpers;
 using ZalraDor.Models;
 using System;
 using System.Collections.Generic;
@@ -16,7 +15,7 @@ namespace ZalraDor.Helpers
         {
             CleanUpShortcuts(appDataInfo, keep);
 
-            foreach (var folder in (appDataInfo.BrandedFoldersInAppData ?? Enumerable.Empty<String>()).Concat(new[] { appDataInfo.FolderInLocalAppData }))
+            foreach (var folder in (appDataInfo.BrandedFoldersInAppData ?? Enumerable.Empty<string>()).Concat(new[] { appDataInfo.FolderInLocalAppData }))
                 CleanUpFolder(folder);
 
             if(!parameters.KeepUserSettings)

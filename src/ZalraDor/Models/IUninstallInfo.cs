@@ -1,6 +1,5 @@
 using ZalraDor.Helpers;
 using System.Collections.Generic;
-using Microsoft.Win32;
 
 namespace ZalraDor.Models
 {
