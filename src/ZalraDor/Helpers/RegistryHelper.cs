@@ -154,7 +154,7 @@ namespace ZalraDor.Helpers
 
             var folderInProgram = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), DefaultFolderNameInProgram));
 
-            List < PortalAppDataInfo> infoList = new List<PortalAppDataInfo>();
+            var infoList = new List<PortalAppDataInfo>();
             foreach (var user in users)
             {
                 if (TryGetPortalAppDataInfo(user, folderInProgram, registryPortals, out var folderInfo))
@@ -179,15 +179,14 @@ namespace ZalraDor.Helpers
                         if (string.IsNullOrEmpty(profileImagePath) || !Directory.Exists(profileImagePath))
                             continue;
 
-                        var isFullProfile = profileEntry.GetValue("FullProfile");
-                        if (isFullProfile == null || !(isFullProfile is int) || (int)isFullProfile != 1)
+                        if (!(profileEntry.GetValue("FullProfile") is int fullProfile) || fullProfile != 1)
                             continue;
 
                         if (profileEntry.GetValue("LocalProfileLoadTimeLow") == null)
                             continue;
 
                         var userShell = Registry.Users.OpenSubKey(sid + UserShellKey) ??
-                                     Registry.Users.OpenSubKey(@".DEFAULT\" + UserShellKey);
+                                     Registry.Users.OpenSubKey(".DEFAULT" + UserShellKey);
                         if (userShell == null)
                             continue;
 
@@ -217,7 +216,7 @@ namespace ZalraDor.Helpers
             if (!path.StartsWith(userTemplateFolder, StringComparison.OrdinalIgnoreCase))
                 return path;
 
-            return imagePath.Trim(' ', UserShellKey[0]) + path.Substring(userTemplateFolder.Length);
+            return imagePath.Trim(' ', '\\') + path.Substring(userTemplateFolder.Length);
         }
 
         static string GetPathValue(this RegistryKey shellKey, string name)

@@ -9,8 +9,7 @@ namespace ZalraDor.Helpers
     {
         public static string GetTargetPath(string filePath)
         {
-            var targetPath = ResolveMsiShortcut(filePath) ?? ResolveShortcut(filePath);
-            return targetPath;
+            return ResolveMsiShortcut(filePath) ?? ResolveShortcut(filePath);
         }
 
         static string ResolveShortcut(string filePath)
@@ -40,8 +39,8 @@ namespace ZalraDor.Helpers
             var length = NativeMethods.MaxPathLength;
             var fullpath = new StringBuilder(length);
 
-            var s = NativeMethods.MsiGetComponentPath(product.ToString(), component.ToString(), fullpath, ref length);
-            if (s != NativeMethods.InstallState.Local)
+            var state = NativeMethods.MsiGetComponentPath(product.ToString(), component.ToString(), fullpath, ref length);
+            if (state != NativeMethods.InstallState.Local)
                 return null;
             return fullpath.ToString();
         }
